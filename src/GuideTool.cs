@@ -145,12 +145,11 @@ namespace Adobe.Flash.Container
                 if (!finfo.Exists){
                     swfPath = "ActivityGuideUI_en_US.swf";
                     finfo =new FileInfo(dir.FullName + Path.DirectorySeparatorChar + swfPath);
+                    if (finfo.Exists) app.Locale = "en_US";
                 }
                 if (!finfo.Exists){
                     swfPath = "ActivityGuideUI.swf";
                     finfo =new FileInfo(dir.FullName + Path.DirectorySeparatorChar + swfPath);
-                }else {
-                    app.Locale = "en_US";
                 }
             }
             app.PathList.SwfPath = finfo.FullName;

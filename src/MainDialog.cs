@@ -22,14 +22,6 @@ using System.Timers;
 
 namespace Adobe.Flash.Container
 {
-    public delegate void TemplateLoadHandler(object sender, EventArgs e);
-    public delegate void ShowFileDialog(string sTitle, string sFilter, string sInitialDirectory);
-    public delegate void CloseForm();
-    public delegate void UpdateCursor(Cursor c);
-    public delegate bool ApplyChanges();
-	public delegate string SaveCSSFile(string saveAs, string filter, string copyFrom, bool showDialog);
-	public delegate void GeneratePreview(ProgressDialog progress);
-
     public class MainDialog : Form
     {
 		public const string DEFAULT_SWF				= "ActivityGuideUI";
