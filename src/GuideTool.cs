@@ -109,7 +109,7 @@ namespace Adobe.Flash.Container
             // XdpDoc selects the second message even when the file exists.
             if (!File.Exists(app.XdpPath) || app.XdpDoc == null){
                 string messageId = "CouldNotLoadXdp";
-                if (app.XdpDoc == null) {
+                if (app.XdpDoc == null && File.Exists(app.XdpPath)) {
 			                                        messageId = "CouldNotLoadXdp2";
 			                                    }
                 MessageBox.Show(app, app.GetResourceString(messageId) + "\n" + app.XdpPath, app.GetResourceString("Error"),

@@ -97,7 +97,12 @@ namespace GuideTool.Tests
 		public Session(params string[] args) : this(false, args) {}
 
 		/// <param name="plugin">Started by a parent (a ParentWindow here), else standalone.</param>
-		public Session(bool plugin, params string[] args)
+		public Session(bool plugin, params string[] args) : this(plugin, true, args) {}
+
+		/// <summary>The form, the parent and the console, for a run that GuideTool.Main starts itself.</summary>
+		public static Session ForMain(bool plugin) { return new Session(plugin, false); }
+
+		private Session(bool plugin, bool start, params string[] args)
 		{
 			Environment.SetEnvironmentVariable("GB_DEBUG", "true");
 			Environment.SetEnvironmentVariable("GB_COMPRESS", null);
@@ -114,7 +119,7 @@ namespace GuideTool.Tests
 				Parent = new ParentWindow();
 				Parent.CreateControl();
 			}
-			Start(plugin, args);
+			if (start) Start(plugin, args);
 		}
 
 		public static void WriteZip(string path, params string[] namesAndTexts)
@@ -156,7 +161,7 @@ namespace GuideTool.Tests
 			App.flashPlayer.LoadMovie(0, App.PathList.SwfPath);
 		}
 
-		public string ExeDir { get { return App.PathList.ExeDir; } }
+		public string ExeDir { get { return Path.GetDirectoryName(typeof(MainDialog).Assembly.Location); } }
 
 		public static string Invoke(string name, params object[] args)
 		{
@@ -269,7 +274,7 @@ namespace GuideTool.Tests
 		public void Dispose()
 		{
 			Movie.End();
-			App.Dispose();
+			if (App != null) App.Dispose();
 			if (Parent != null) Parent.Dispose();
 			Console.SetOut(oldOut);
 			Console.SetIn(oldIn);
