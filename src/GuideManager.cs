@@ -110,7 +110,7 @@ namespace Adobe.Flash.Container
             // A .bak file is made only in standalone mode and only when overwriting the current
             // source file. Save-as and preview never leave a backup.
             if(!MainApp.StandAlone) backup = false;
-            if(!MainApp.SourcePath.Equals(path)) backup = false;
+            if(!MainApp.SourcePath.Equals(Path.GetFullPath(path))) backup = false;
 
             if(path != null && xdpDoc != null) {
                 string bakPath;

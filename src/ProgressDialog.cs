@@ -59,10 +59,14 @@ namespace Adobe.Flash.Container
 				m_Progress.Value = Math.Max(m_Minimum, Math.Min(m_Maximum, m_Value));
 				m_Cancel.Enabled = !m_Aborting;
 			}
-			if (m_Ended) {
-				m_Timer.Stop();
-				this.Close();
-			}
+			// Closed again at every tick until it is, in case a window above kept it open.
+			if (m_Ended) this.Close();
+		}
+
+		protected override void OnFormClosed(FormClosedEventArgs e)
+		{
+			m_Timer.Stop();
+			base.OnFormClosed(e);
 		}
 
 		public void Init()
