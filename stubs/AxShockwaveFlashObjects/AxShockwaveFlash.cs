@@ -7,6 +7,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
@@ -42,6 +43,15 @@ namespace AxShockwaveFlashObjects
 			lines.Dock = DockStyle.Fill;
 			lines.IntegralHeight = false;
 			Controls.Add(lines);
+			lines.HelpRequested += new HelpEventHandler(PassHelpUp);
+		}
+
+		// The player hands the F1 that it does not handle to the windows it sits in, as Windows
+		// does with WM_HELP; Mono does not.
+		private void PassHelpUp(object sender, HelpEventArgs e)
+		{
+			MethodInfo raise = typeof(Control).GetMethod("OnHelpRequested", BindingFlags.NonPublic | BindingFlags.Instance);
+			for (Control c = Parent; c != null && !e.Handled; c = c.Parent) raise.Invoke(c, new object[] { e });
 		}
 
 		public void BeginInit() {}
