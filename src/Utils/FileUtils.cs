@@ -404,7 +404,7 @@ namespace Adobe.Flash.Container.Utils {
 				ZipFile		zipFile		= new ZipFile(path);
 				ZipEntry	entry		= zipFile.GetEntry(zipPath);
 				Stream		istream		= zipFile.GetInputStream(entry);
-				byte[]		bytes		= ReadFully(istream, istream.Length);
+				byte[]		bytes		= ReadFully(istream, entry.Size);
 				UTF8Encoding encoding	= new UTF8Encoding();
 				contents = encoding.GetString(bytes);
 				zipFile.Close();
@@ -466,7 +466,7 @@ namespace Adobe.Flash.Container.Utils {
 					
 					// Copy file to output directory					
 					Stream		zipFileStream	= zfile.GetInputStream(entry);
-					byte[]		bytes       	= ReadFully(zipFileStream, zipFileStream.Length); 
+					byte[]		bytes       	= ReadFully(zipFileStream, entry.Size); 
 					zEntryInfo.Directory.Create();
 
 					BinaryWriter bw				= new BinaryWriter(File.Create(zEntryInfo.FullName));
@@ -527,7 +527,7 @@ namespace Adobe.Flash.Container.Utils {
 					
 					// Copy file to output directory					
 					Stream		zipFileStream	= zfile.GetInputStream(entry);
-					byte[]		bytes       	= ReadFully(zipFileStream, zipFileStream.Length); 
+					byte[]		bytes       	= ReadFully(zipFileStream, entry.Size); 
 					zEntryInfo.Directory.Create();
 
 					BinaryWriter bw				= new BinaryWriter(File.Create(zEntryInfo.FullName));

@@ -148,7 +148,8 @@ namespace GuideTool.Tests
 				App.ParentHwnd = Parent.Handle.ToInt32();
 				App.DocumentID = Win32.GlobalAddAtom(Form);
 			}
-			if (commandLine["ide"] != null) App.RepositoryId = Win32.GlobalAddAtom(commandLine["ide"]);
+			// Any -ide names the form's own folder as the repository.
+			if (commandLine["ide"] != null) App.RepositoryId = Win32.GlobalAddAtom(Dir);
 			App.StandAlone = !plugin;
 			App.XdpPath = Form;
 			App.PathList.ExternalFilePath = commandLine["f"];
@@ -250,6 +251,30 @@ namespace GuideTool.Tests
 			timer.Start();
 		}
 
+		/// <summary>Answers the next file dialogs, in order, with these names; null cancels one.</summary>
+		public void Choose(params string[] fileNames)
+		{
+			Queue<string> names = new Queue<string>(fileNames ?? new string[] { null });
+			Form answered = null;
+			System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
+			timer.Interval = 50;
+			timer.Tick += delegate {
+				Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "DialogForm" && f.Visible);
+				if (dialog == answered) return;
+				answered = dialog;
+				if (dialog == null) return;
+				string fileName = names.Dequeue();
+				if (names.Count == 0) timer.Stop();
+				if (fileName == null) {
+					dialog.DialogResult = DialogResult.Cancel;
+					return;
+				}
+				dialog.Controls.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = fileName;
+				dialog.Controls.OfType<Button>().First(b => b.Text == "Open" || b.Text == "Save").PerformClick();
+			};
+			timer.Start();
+		}
+
 		public string Box(int index)
 		{
 			Assert.True(Until(() => { lock (Boxes) return Boxes.Count > index; }), "no message box");
@@ -273,6 +298,7 @@ namespace GuideTool.Tests
 
 		public void Dispose()
 		{
+			if (Environment.GetEnvironmentVariable("GUIDETOOL_TEST_LOG") != null) File.WriteAllText(Environment.GetEnvironmentVariable("GUIDETOOL_TEST_LOG"), Log.Text);
 			Movie.End();
 			if (App != null) App.Dispose();
 			if (Parent != null) Parent.Dispose();
