@@ -74,6 +74,7 @@ namespace Adobe.Flash.Container.Utils {
 			if(InitialDirectory != null && InitialDirectory.Length > 0) {
 				start = FindFolder(m_Folders.Nodes[0], new DirectoryInfo(InitialDirectory).FullName);
 			}
+			m_Folders.Nodes[0].Expand();
 			m_Folders.SelectedNode = (start != null) ? start : m_Folders.Nodes[0];
 			m_Folders.SelectedNode.EnsureVisible();
 		}
