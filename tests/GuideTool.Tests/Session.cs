@@ -45,10 +45,15 @@ namespace GuideTool.Tests
 	public class ParentWindow : Form
 	{
 		public readonly List<Message> Received = new List<Message>();
+		/// <summary>The parent's answer, given as soon as a message comes, even inside a modal loop.</summary>
+		public Action<Message> Answer;
 
 		protected override void WndProc(ref Message m)
 		{
-			if (m.Msg >= 0xC000) Received.Add(m);
+			if (m.Msg >= 0xC000) {
+				Received.Add(m);
+				if (Answer != null) Answer(m);
+			}
 			base.WndProc(ref m);
 		}
 
@@ -237,14 +242,24 @@ namespace GuideTool.Tests
 		public void Answer(params DialogResult[] results)
 		{
 			Queue<DialogResult> answers = new Queue<DialogResult>(results);
+			HashSet<Form> answered = new HashSet<Form>();
 			System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
 			timer.Interval = 50;
 			timer.Tick += delegate {
 				foreach (Form box in Application.OpenForms.Cast<Form>().ToArray()) {
-					if (box.GetType().Name != "MessageBoxForm" || answers.Count == 0) continue;
-					string text = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
-					lock (Boxes) Boxes.Add(box.Text + ": " + text);
-					box.DialogResult = answers.Dequeue();
+					if (box.GetType().Name != "MessageBoxForm" || answers.Count == 0 || answered.Contains(box)) continue;
+					// A box may belong to another thread (a timer's): it is answered on its own.
+					try {
+						string text = box.Text + ": " + box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
+						DialogResult answer = answers.Peek();
+						box.BeginInvoke(new MethodInvoker(delegate { box.DialogResult = answer; }));
+						answers.Dequeue();
+						answered.Add(box);
+						lock (Boxes) Boxes.Add(text);
+					}
+					catch (Exception) {
+						// Not up yet: the next tick answers it.
+					}
 				}
 				if (answers.Count == 0) timer.Stop();
 			};
