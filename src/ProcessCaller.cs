@@ -74,6 +74,7 @@ namespace Adobe.Flash.Container
 			ReadLines(m_Process.StandardOutput, StdOutReceived);
 			errors.Join();
 			m_Process.WaitForExit();
+			m_Process.Close();
 			if (!m_Cancelled && Completed != null) Completed(this, EventArgs.Empty);
 			m_Done.Set();
 		}
@@ -100,10 +101,12 @@ namespace Adobe.Flash.Container
 		public void Cancel()
 		{
 			m_Cancelled = true;
+			// Killed without asking HasExited first: Mono may answer it for an older process
+			// that had the same id. One that has ended already throws.
 			try {
-				if (m_Process != null && !m_Process.HasExited) m_Process.Kill();
+				if (m_Process != null) m_Process.Kill();
 			}
-			catch (InvalidOperationException) {}
+			catch (Exception) {}
 			if (Cancelled != null) Cancelled(this, EventArgs.Empty);
 		}
 	}
