@@ -313,7 +313,6 @@ namespace GuideTool.Tests
 
 		public void Dispose()
 		{
-			if (Environment.GetEnvironmentVariable("GUIDETOOL_TEST_LOG") != null) File.WriteAllText(Environment.GetEnvironmentVariable("GUIDETOOL_TEST_LOG"), Log.Text);
 			Movie.End();
 			if (App != null) App.Dispose();
 			if (Parent != null) Parent.Dispose();
