@@ -191,6 +191,8 @@ namespace GuideTool.Tests
 				s.Loaded();
 				s.Callback("getDepdendentFiles", "<array><property id=\"0\"><string>custom.swc</string></property>" +
 					"<property id=\"1\"><string>none.swc</string></property><property id=\"2\"><string>blue.css</string></property></array>");
+				s.Call("getGUID");
+				s.Expect("SetReturnValue");
 				s.Post(Win32.WM_GETDEPFILES, 0, 0, "Dependent Files (2)");
 				Assert.True(s.Until(() => s.Parent.Received.Count(m => m.Msg == Win32.WM_PLUGINFILELIST) == 2));
 				Message[] list = s.Parent.Received.Where(m => m.Msg == Win32.WM_PLUGINFILELIST).ToArray();
@@ -221,6 +223,10 @@ namespace GuideTool.Tests
 				s.App.Show();
 				s.Loaded();
 				s.GuidesFromMovie(Session.EditedGuides);
+				s.Call("getGUID");
+				s.Expect("SetReturnValue");
+				// A question, if one came, is answered No so the close still ends and the box is kept.
+				s.Answer(DialogResult.No);
 				s.Post(Win32.WM_DOCUMENTCLOSED, 0, 0, "WM_DOCUMENTCLOSED message received");
 				Wait(s, Win32.WM_PLUGINSHUTDOWN);
 				Assert.Empty(s.Boxes);

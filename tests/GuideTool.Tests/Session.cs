@@ -93,6 +93,7 @@ namespace GuideTool.Tests
 		private readonly TextWriter oldOut = Console.Out;
 		private readonly TextReader oldIn = Console.In;
 		private int mark = 0;
+		private bool disposed = false;
 
 		static Session()
 		{
@@ -261,7 +262,8 @@ namespace GuideTool.Tests
 						// Not up yet: the next tick answers it.
 					}
 				}
-				if (answers.Count == 0) timer.Stop();
+				// A timer that has nothing left to answer, or outlives its session, stops.
+				if (answers.Count == 0 || disposed) timer.Stop();
 			};
 			timer.Start();
 		}
@@ -313,6 +315,7 @@ namespace GuideTool.Tests
 
 		public void Dispose()
 		{
+			disposed = true;
 			Movie.End();
 			if (App != null) App.Dispose();
 			if (Parent != null) Parent.Dispose();
