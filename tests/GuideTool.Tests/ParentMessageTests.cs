@@ -126,8 +126,6 @@ namespace GuideTool.Tests
 			using (Session s = new Session(true)) {
 				s.Loaded();
 				s.GuidesFromMovie(Session.EditedGuides);
-				s.Call("getGUID");
-				s.Expect("SetReturnValue");
 				s.Answer(answer);
 				s.Post(Win32.WM_DOCUMENTSAVING, 0, 0, "WM_DOCUMENTSAVING message received");
 				Assert.StartsWith("GuideTool: The guides have changed.", s.Box(0));
@@ -154,17 +152,11 @@ namespace GuideTool.Tests
 				s.Loaded();
 				s.GuidesFromMovie(Session.GuidesPacket);
 				s.Callback("isCSSDirty", "<false/>");
-				s.Call("getGUID");
-				s.Expect("SetReturnValue");
 				Assert.Equal(0, s.Reply(Win32.WM_QUERYUNSAVEDDATA));
 				s.Callback("isCSSDirty", "<true/>");
-				s.Call("getGUID");
-				s.Expect("SetReturnValue");
 				Assert.Equal(1, s.Reply(Win32.WM_QUERYUNSAVEDDATA));
 				s.GuidesFromMovie(Session.EditedGuides);
 				s.Callback("isCSSDirty", "<false/>");
-				s.Call("getGUID");
-				s.Expect("SetReturnValue");
 				Assert.Equal(1, s.Reply(Win32.WM_QUERYUNSAVEDDATA));
 			}
 		}
@@ -175,8 +167,6 @@ namespace GuideTool.Tests
 			using (Session s = new Session(true)) {
 				s.Loaded();
 				s.GuidesFromMovie(Session.EditedGuides);
-				s.Call("getGUID");
-				s.Expect("SetReturnValue");
 				Assert.Equal(1, s.Reply(Win32.WM_PREPAREFORPUBLISH));
 				s.Expect("<invoke name=\"updatePaths\" returntype=\"xml\"><arguments><string>" + s.Dir + "</string><string></string>");
 				Assert.Contains("Edited", File.ReadAllText(s.Form));
@@ -191,8 +181,6 @@ namespace GuideTool.Tests
 				s.Loaded();
 				s.Callback("getDepdendentFiles", "<array><property id=\"0\"><string>custom.swc</string></property>" +
 					"<property id=\"1\"><string>none.swc</string></property><property id=\"2\"><string>blue.css</string></property></array>");
-				s.Call("getGUID");
-				s.Expect("SetReturnValue");
 				s.Post(Win32.WM_GETDEPFILES, 0, 0, "Dependent Files (2)");
 				Assert.True(s.Until(() => s.Parent.Received.Count(m => m.Msg == Win32.WM_PLUGINFILELIST) == 2));
 				Message[] list = s.Parent.Received.Where(m => m.Msg == Win32.WM_PLUGINFILELIST).ToArray();
@@ -223,8 +211,6 @@ namespace GuideTool.Tests
 				s.App.Show();
 				s.Loaded();
 				s.GuidesFromMovie(Session.EditedGuides);
-				s.Call("getGUID");
-				s.Expect("SetReturnValue");
 				// A question, if one came, is answered No so the close still ends and the box is kept.
 				s.Answer(DialogResult.No);
 				s.Post(Win32.WM_DOCUMENTCLOSED, 0, 0, "WM_DOCUMENTCLOSED message received");

@@ -186,8 +186,16 @@ namespace GuideTool.Tests
 		/// <summary>The movie calls NAME(args).</summary>
 		public void Call(string name, params object[] args) { Movie.Type(Invoke(name, args)); }
 
-		/// <summary>From now on the movie answers NAME with xml.</summary>
-		public void Callback(string name, string xml) { Movie.Type("<callback name=\"" + name + "\">" + xml + "</callback>"); }
+		/// <summary>
+		/// From now on the movie answers NAME with xml. Returns once the stand-in holds the answer:
+		/// it reads in order, so a movie call typed after it has then been answered.
+		/// </summary>
+		public void Callback(string name, string xml)
+		{
+			Movie.Type("<callback name=\"" + name + "\">" + xml + "</callback>");
+			Call("getGUID");
+			Expect("SetReturnValue");
+		}
 
 		public void GuidesFromMovie(string guides)
 		{
