@@ -671,7 +671,7 @@ namespace Adobe.Flash.Container
                         XmlNodeList strList = docRoot.SelectNodes("//string");
                         // Flash returns three strings in order: the theme path, the Base64 UTF-8
                         // CSS, and the dirty flags. If fewer than three are returned, this throws,
-                        // and the error is only logged.
+                        // and the error is returned as a ?? message.
                         path = strList.Item(0).InnerText;
                         cssStr = strList.Item(1).InnerText;
                         cssDirtyFlags = strList.Item(2).InnerText;
@@ -682,7 +682,7 @@ namespace Adobe.Flash.Container
                     GuideTool.writeDebug("Error occurred during request for CSS from Flash");
                     GuideTool.writeDebug(e.Message);
                     GuideTool.writeDebug(e.ToString());
-                    tempFile = null;
+                    return "??" + e.ToString();
                 }
             } else {
                 // A stock copy needs no dialog. The target keeps the stock file name, in the
@@ -693,8 +693,8 @@ namespace Adobe.Flash.Container
 
 
             FileInfo finfo;
-            // path must be set here. A failed Flash request leaves it null, and this block then
-            // throws.
+            // path must be set here. A Flash request with no answer leaves it null, and this
+            // block then throws.
             if(showDialog) {
                 finfo = null;
                 path = path.Replace(".css",".swc");
@@ -872,10 +872,10 @@ namespace Adobe.Flash.Container
                             tw.WriteLine(m_ProcessErr.ToString());
                             tw.Close();
 
-                            // A ?? result is set only when this holds and there is stderr output
-                            // or a missing dirty-flag file. Otherwise the relative SWC path is
-                            // returned.
-                            if(!File.Exists(swcFilePath) || DateTime.Compare(File.GetLastWriteTime(swcFilePath),refTime) >= 0) {
+                            // A ?? result is set only when this holds (no SWC, or one no newer
+                            // than refTime) and there is stderr output or a missing dirty-flag
+                            // file. Otherwise the relative SWC path is returned.
+                            if(!File.Exists(swcFilePath) || DateTime.Compare(File.GetLastWriteTime(swcFilePath),refTime) <= 0) {
                                 if(m_ProcessErr.Length > 0) {
                                     tempFile = "??" + m_ProcessErr.ToString();
                                 } else if(cssFilesNotFound.Count > 0) {

@@ -276,9 +276,10 @@ namespace Adobe.Flash.Container
 
             if (fileName != null && fileName.Length > 0)
             {                
+                XmlTextReader textReader = null;
                 try
                 {
-                    XmlTextReader textReader = new XmlTextReader (fileName);
+                    textReader = new XmlTextReader (fileName);
                     // With no resolver, external references in the file are not resolved.
                     textReader.XmlResolver = null;
                     // Significant whitespace is kept so the guide packet's text content is
@@ -288,7 +289,6 @@ namespace Adobe.Flash.Container
                     tmpXDP.PreserveWhitespace = true;
                     tmpXDP.Load(textReader);
                     tmpXDP.Normalize();
-                    textReader.Close();
                     
                     XmlElement guideElement = GuideUtils.GetGuidesElement(tmpXDP);
                     
@@ -304,6 +304,7 @@ namespace Adobe.Flash.Container
                     GuideTool.writeDebug(e.Message);
                     GuideTool.writeDebug(e.ToString());
                 }finally{
+                    if (textReader != null) textReader.Close();
                     // Any exception or a missing guides element still yields "", so Flash always
                     // receives a reply once a file name is present.
                     if (result == null) result = "";

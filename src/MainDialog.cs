@@ -245,6 +245,8 @@ namespace Adobe.Flash.Container
 
 			//Setup the parent message timer
 			ParentMsgTimer = new System.Timers.Timer();
+			// Elapsed runs on this window's thread, which owns the timeout's message box.
+			ParentMsgTimer.SynchronizingObject = this;
 			ParentMsgTimer.Elapsed += new ElapsedEventHandler(ParentMsgTimeout);
 			// 10000 ms, firing a single time because AutoReset is false.
 			ParentMsgTimer.Interval = 10000D;
@@ -885,7 +887,7 @@ namespace Adobe.Flash.Container
 				}
 				if (fi != null && fi.Exists) {
 					path = fi.FullName;
-					if (fi.Extension.Equals(".swc")) {						
+					if (fi.Extension.ToLower().Equals(".swc")) {						
 						file = FileUtils.GetZippedFileContents(path, zipEntry);
 						// The entry is read before TempDir is wiped. TempDir then holds the
 						// unpacked archive of only the latest .swc plus a copy of the .swc itself.
@@ -1001,9 +1003,10 @@ namespace Adobe.Flash.Container
 			this.DocLocale = null;
 			if (path == null || path.Length == 0) return null;
 			if (!System.IO.File.Exists(path)) return null;
+			XmlTextReader xdpreader = null;
 			try
 			{
-				XmlTextReader xdpreader = new XmlTextReader(path);
+				xdpreader = new XmlTextReader(path);
 				// External entities and DTDs are not fetched while parsing.
 				xdpreader.XmlResolver = null;
 				xdpreader.WhitespaceHandling = WhitespaceHandling.None;
@@ -1012,7 +1015,6 @@ namespace Adobe.Flash.Container
 				xdpfile.PreserveWhitespace = true;
 				xdpfile.Load(xdpreader);
 				xdpfile.Normalize();
-				xdpreader.Close();
 
 				// Only a document whose root local name is "xdp", in any case, is accepted;
 				// anything else yields null.
@@ -1025,6 +1027,10 @@ namespace Adobe.Flash.Container
 				GuideTool.writeDebug("Error: loadXDP");
 				GuideTool.writeDebug(e.Message);
 				GuideTool.writeDebug(e.ToString());
+			}
+			finally
+			{
+				if (xdpreader != null) xdpreader.Close();
 			}
 			return null;
 		}
@@ -1150,6 +1156,8 @@ namespace Adobe.Flash.Container
 
 			//Only delete the preview dir if not in DebugMode
 			if ((PathList != null) && !GuideTool.isDebug()) PathList.deletePreviewDir(false);
+			// The first templateLoaded joined the clipboard viewer chain; the window leaves it here.
+			if (this.mbFlashPlayerReady) Win32.ChangeClipboardChain(this.Handle, this._ClipboardViewerNext);
 			if (!this.StandAlone) {
 				GuideTool.writeDebug("Sending WM_PLUGINSHUTDOWN message");
 				this.PostToParent( Win32.WM_PLUGINSHUTDOWN );
@@ -1260,10 +1268,13 @@ namespace Adobe.Flash.Container
 			progress.Text = GetResourceString("PleaseWait");
 			// Exposed so updateXDP and WM_DOCUMENTMERGED can reach the running save progress.
 			this.SaveProgress = progress;
-			ThreadPool.QueueUserWorkItem(new WaitCallback(this.DoSaveXDP), progress);
 			// The modal loop of the progress dialog is what waits for DoSaveXDP. When this window
-			// is hidden, no dialog is shown.
-			if (this.Visible) progress.ShowDialog(this);
+			// is hidden, no dialog is shown and the save runs here instead.
+			if (this.Visible) {
+				ThreadPool.QueueUserWorkItem(new WaitCallback(this.DoSaveXDP), progress);
+				progress.ShowDialog(this);
+			}
+			else this.DoSaveXDP(progress);
 			this.SaveProgress = null;
 			result = progress.Result;
 			this.Cursor = Cursors.Default;
@@ -1284,10 +1295,16 @@ namespace Adobe.Flash.Container
 				callback.Increment(1);
 				callback.Result = result;
 			}
-			catch (System.Exception) {}
+			catch (System.Exception e) {
+				GuideTool.writeDebug("Error: DoSaveXDP");
+				GuideTool.writeDebug(e.Message);
+				GuideTool.writeDebug(e.ToString());
+				// A save that threw tells the parent nothing, so no WM_DOCUMENTMERGED comes.
+				if (callback != null && !this.StandAlone) callback.End();
+			}
 			finally {
-				// End is called only when standalone. In plugin mode the dialog is ended by
-				// WM_DOCUMENTMERGED.
+				// End is called here only when standalone. In plugin mode the dialog is ended by
+				// WM_DOCUMENTMERGED, or by the catch above when the save threw.
 				if (callback != null && this.StandAlone) callback.End();
 			}
 		}

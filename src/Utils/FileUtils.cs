@@ -396,20 +396,25 @@ namespace Adobe.Flash.Container.Utils {
 				return null;
 			}
 			
+			ZipFile		zipFile		= null;
 			try {
 				if(!File.Exists(path)) {
 					return null;
 				}
 				
-				ZipFile		zipFile		= new ZipFile(path);
+				zipFile					= new ZipFile(path);
 				ZipEntry	entry		= zipFile.GetEntry(zipPath);
 				Stream		istream		= zipFile.GetInputStream(entry);
 				byte[]		bytes		= ReadFully(istream, entry.Size);
 				UTF8Encoding encoding	= new UTF8Encoding();
 				contents = encoding.GetString(bytes);
-				zipFile.Close();
 			} catch(Exception e) {
 				Console.WriteLine(e.ToString());
+			}
+			finally {
+				if(zipFile != null) {
+					zipFile.Close();
+				}
 			}
 			
 			return contents;

@@ -158,7 +158,9 @@ namespace Adobe.Flash.Container.Utils {
 				if(line.Equals(path)) {
 					addEntry = false;
 				}
-				lastNonEmptyLine = line.Trim();
+				if(line.Trim().Length > 0) {
+					lastNonEmptyLine = line.Trim();
+				}
 			}
 			
 			// Closing the reader also closes the stream, so the file is not open twice when

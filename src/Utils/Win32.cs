@@ -65,6 +65,12 @@ namespace  Adobe.Flash.Container.Utils {
 		public static extern IntPtr SetClipboardViewer(IntPtr hWndNewViewer);
 
 		/// <summary>
+		/// Takes hWndRemove out of the chain, joining hWndNewNext in its place.
+		/// </summary>
+		[DllImport("User32.dll")]
+		public static extern bool ChangeClipboardChain(IntPtr hWndRemove, IntPtr hWndNewNext);
+
+		/// <summary>
 		/// SendMessage blocks until the target window has handled the message.
 		/// </summary>
 		[DllImport("user32.dll", SetLastError = true)]

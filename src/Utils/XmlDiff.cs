@@ -57,7 +57,8 @@ namespace Adobe.Flash.Container.Utils {
 				// compare each child. Note that we are only comparing child elements
 				// i.e. the ones of NodeType elenment. If all child elements match
 				// we should treat the nodes equal. Other child nodes like textnodes/cdata
-				// section have already been compared by comparing innertext above
+				// section have already been compared by comparing innertext above.
+				// An element facing any other kind of node makes the two differ.
 				for(int i = 0; i < srcChildNodes.Count; i++)
 				{
 					XmlNode srcChild = srcChildNodes.Item(i);
@@ -67,6 +68,11 @@ namespace Adobe.Flash.Container.Utils {
 						compareChild.NodeType == XmlNodeType.Element) 
 					{
 						retVal = CompareElements((XmlElement)srcChild, (XmlElement)compareChild);
+					}
+					else if(srcChild.NodeType == XmlNodeType.Element ||
+						compareChild.NodeType == XmlNodeType.Element)
+					{
+						retVal = false;
 					}
 					if(retVal == false) break;
 				}

@@ -161,6 +161,14 @@ intptr_t SetClipboardViewer(intptr_t hwnd)
 	return 0;
 }
 
+/* Nothing else is in the chain, so leaving it changes nothing. */
+int ChangeClipboardChain(intptr_t remove, intptr_t next)
+{
+	(void)remove;
+	(void)next;
+	return 1;
+}
+
 int SetForegroundWindow(intptr_t hwnd)
 {
 	Display *d = begin_call();

@@ -241,6 +241,19 @@ namespace GuideTool.Tests
 				Assert.Equal("xfa", saved.DocumentElement.Name);
 				Assert.Equal(new[] { "guides", "xliff" }, saved.DocumentElement.ChildNodes.Cast<System.Xml.XmlNode>().Select(n => n.LocalName));
 				Assert.Equal("Hello", saved.DocumentElement.LastChild.InnerText.Trim());
+
+				// A save that throws (an XLIFF text that is not markup) posts nothing, so no merge
+				// comes: its progress ends all the same. The guard ends one that would hang.
+				bool hung = false;
+				Timer guard = new Timer();
+				guard.Interval = 15000;
+				guard.Tick += delegate { guard.Stop(); hung = true; s.App.SaveProgress.End(); };
+				guard.Start();
+				s.GuidesFromMovie(Session.GuidesPacket.Replace("text=\"Hello\"", "text=\"Tom &amp; Jerry\""));
+				s.Call("save");
+				s.Expect("<invoke name=\"saveXDPComplete\" returntype=\"xml\"><arguments><string>false</string>", 30);
+				guard.Stop();
+				Assert.False(hung);
 			}
 		}
 

@@ -129,6 +129,7 @@ namespace GuideTool.Tests
 		[InlineData("<a x='1'/>", "<a x='2'/>", false)]
 		[InlineData("<a><b>t</b></a>", "<a><b>u</b></a>", false)]
 		[InlineData("<a><b/><c/></a>", "<a><b/></a>", false)]
+		[InlineData("<a><b/></a>", "<a><!--b--></a>", false)]
 		[InlineData("<a><b y='1'/></a>", "<a><b y='2'/></a>", false)]
 		[InlineData("<a/>", "<b/>", false)]
 		public void XmlDiffComparesNamesAttributesTextAndChildren(string one, string other, bool same)
