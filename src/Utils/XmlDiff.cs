@@ -57,7 +57,7 @@ namespace Adobe.Flash.Container.Utils {
 				// compare each child. Note that we are only comparing child elements
 				// i.e. the ones of NodeType elenment. If all child elements match
 				// we should treat the nodes equal. Other child nodes like textnodes/cdata
-				// section have already been compared by comparing innertext above.
+				// section have already been compared by comparing innertext above
 				// An element facing any other kind of node makes the two differ.
 				for(int i = 0; i < srcChildNodes.Count; i++)
 				{
