@@ -383,8 +383,8 @@ namespace Adobe.Flash.Container
 			// The injector reads and writes the same tmpPreview.pdf, so it updates the file in
 			// place.
 			string inputInjectFile = outputInjectFile;					
-			injectcmdArg += " -i " + Convert.ToBase64String(encoding.GetBytes(outputInjectFile));
-			injectcmdArg += " -o " + Convert.ToBase64String(encoding.GetBytes(inputInjectFile));
+			injectcmdArg += " -i " + Convert.ToBase64String(encoding.GetBytes(inputInjectFile));
+			injectcmdArg += " -o " + Convert.ToBase64String(encoding.GetBytes(outputInjectFile));
 			
 			string pdfProcLog = runPreviewInjectJavaProcess("com/adobe/forms/fbInjector/Injector",injectcmdArg);
 			procLog += Environment.NewLine + pdfProcLog;
@@ -631,7 +631,7 @@ namespace Adobe.Flash.Container
         // Return value is either null for cancel, an error message starting with '??' or the relative path of
         // the file that was saved.
         public string saveCSS(string saveAs, string filter, string copyFrom, bool showDialog) {
-            string tempFile = null;
+            string rval = null;
             string path = null;
             string cssStr = null;
             string cssDirtyFlags = null;
@@ -647,7 +647,7 @@ namespace Adobe.Flash.Container
                         result = MessageBox.Show(MainApp,MainApp.GetResourceString("FormTemplateNotSaved"),MainApp.GetResourceString("BaseTitle"),MessageBoxButtons.RetryCancel,MessageBoxIcon.Warning,MessageBoxDefaultButton.Button1);
                     }
                 } while(result == DialogResult.Retry);
-                if(result == DialogResult.Cancel) return tempFile;
+                if(result == DialogResult.Cancel) return rval;
             }
 
             FileInfo defaultTheme = getDefaultThemeFile(copyFrom);
@@ -756,7 +756,7 @@ namespace Adobe.Flash.Container
                 }
                 // A read-only target is made writable only inside a repository. Anywhere else the
                 // save stops with a ?? message.
-                if(refInfo.Exists && ((int)(refInfo.Attributes & FileAttributes.ReadOnly) == (int)FileAttributes.ReadOnly)) {
+                if(refInfo.Exists && ((refInfo.Attributes & FileAttributes.ReadOnly) == FileAttributes.ReadOnly)) {
                     if(MainApp.RepositoryId > 0) {
                         refInfo.Attributes = FileAttributes.Normal;
                     }
@@ -774,10 +774,10 @@ namespace Adobe.Flash.Container
                 if(defaultTheme != null) {
                     try {
                         File.Copy(defaultTheme.FullName,swcFilePath,true);
-                        tempFile = FileUtils.GetRelativeFileName(PathList.SourceDir,swcFilePath);
+                        rval = FileUtils.GetRelativeFileName(PathList.SourceDir,swcFilePath);
                     }
                     catch(Exception e) {
-                        tempFile = "??" + e.ToString();
+                        rval = "??" + e.ToString();
                         GuideTool.writeDebug("Error: Copying from default style failed");
                         GuideTool.writeDebug(e.Message);
                         GuideTool.writeDebug(e.ToString());
@@ -801,7 +801,7 @@ namespace Adobe.Flash.Container
                             deleteCSS = true;
                         }
                         FileUtils.WriteFileContents(cssFilePath,cssStr);
-                        tempFile = FileUtils.GetRelativeFileName(PathList.SourceDir,cssFilePath);
+                        rval = FileUtils.GetRelativeFileName(PathList.SourceDir,cssFilePath);
                         GuideTool.writeDebug("CSS Path: " + cssFilePath);
 
                         if(swcInput) {
@@ -851,7 +851,7 @@ namespace Adobe.Flash.Container
 
                             runJavaProcess("com/adobe/forms/guide/Theme",javaCmd);
 
-                            tempFile = FileUtils.GetRelativeFileName(PathList.SourceDir,swcFilePath);
+                            rval = FileUtils.GetRelativeFileName(PathList.SourceDir,swcFilePath);
 
                             // The argument file is kept when no SWC appeared, so the build can be
                             // rerun.
@@ -864,7 +864,7 @@ namespace Adobe.Flash.Container
                             }
 
                             GuideTool.writeDebug("SWC Path: " + swcFilePath);
-                            GuideTool.writeDebug("Relative SWC Path: " + tempFile);
+                            GuideTool.writeDebug("Relative SWC Path: " + rval);
 
 
                             string errorLogFile = PathList.PreviewDir + Path.DirectorySeparatorChar + ERROR_LOG;
@@ -877,22 +877,22 @@ namespace Adobe.Flash.Container
                             // file. Otherwise the relative SWC path is returned.
                             if(!File.Exists(swcFilePath) || DateTime.Compare(File.GetLastWriteTime(swcFilePath),refTime) <= 0) {
                                 if(m_ProcessErr.Length > 0) {
-                                    tempFile = "??" + m_ProcessErr.ToString();
+                                    rval = "??" + m_ProcessErr.ToString();
                                 } else if(cssFilesNotFound.Count > 0) {
-                                    tempFile = "??" + MainApp.GetResourceString("CouldNotSaveStyle2") + "\n\n";
+                                    rval = "??" + MainApp.GetResourceString("CouldNotSaveStyle2") + "\n\n";
                                     foreach(string fileName in cssFilesNotFound) {
-                                        tempFile = tempFile + fileName + "\n";
+                                        rval = rval + fileName + "\n";
                                     }
-                                    tempFile += "\n\n";
-                                    tempFile += MainApp.GetResourceString("ReImportCustomCSS");
+                                    rval += "\n\n";
+                                    rval += MainApp.GetResourceString("ReImportCustomCSS");
                                 }
                                 GuideTool.writeDebug("Error: Saving styles failed");
-                                GuideTool.writeDebug("Result: " + tempFile);
+                                GuideTool.writeDebug("Result: " + rval);
                             }
                         }
                     }
                     catch(Exception e) {
-                        tempFile = "??" + e.ToString();
+                        rval = "??" + e.ToString();
                         GuideTool.writeDebug("Error: Saving styles failed");
                         GuideTool.writeDebug(e.Message);
                         GuideTool.writeDebug(e.ToString());
@@ -902,7 +902,7 @@ namespace Adobe.Flash.Container
                     GuideTool.writeDebug("Error: CSS is empty");
                 }
             }
-            return tempFile;
+            return rval;
         }
 
 		private void writeErrInfo(object sender, DataReceivedEventArgs e) {
@@ -957,33 +957,33 @@ namespace Adobe.Flash.Container
 		/// returned for the log.
 		/// </summary>
 		private string runJavaProcess(string mainClass, string args) {
-			string del = null;
+			string jreDir = null;
 
 			// The JRE is looked for under the designer folder, then two levels above the program
 			// folder, then in the program's own jre folder. A missing JRE or Flex SDK is only
 			// recorded as an error, and the process is still started.
-			string bdensDir = PathList.DesignerDir;
-			if(bdensDir == null) {
+			string designerDir = PathList.DesignerDir;
+			if(designerDir == null) {
 				DirectoryInfo exeDir = new DirectoryInfo(PathList.ExeDir);
 				try {
 					exeDir = exeDir.Parent.Parent;
-					bdensDir = exeDir.FullName;
+					designerDir = exeDir.FullName;
 				}
 				catch {}
 			}
-			if(bdensDir != null) {
-				DirectoryInfo dir = new DirectoryInfo(bdensDir + "\\jre");
+			if(designerDir != null) {
+				DirectoryInfo dir = new DirectoryInfo(designerDir + "\\jre");
 				if(dir.Exists) {
-					del = dir.FullName;
+					jreDir = dir.FullName;
 				}
 			}
-			if(del == null || del.Length == 0) {
-				del = PathList.ExeDir + "\\jre";
+			if(jreDir == null || jreDir.Length == 0) {
+				jreDir = PathList.ExeDir + "\\jre";
 			}
 
-			if(!Directory.Exists(del)) {
+			if(!Directory.Exists(jreDir)) {
 				m_ProcessErr.Append(MainApp.GetResourceString("Error") + ": " +MainApp.GetResourceString("JRENotFound") + Environment.NewLine);
-				GuideTool.writeDebug("Error: Could not find JRE at: " + del);
+				GuideTool.writeDebug("Error: Could not find JRE at: " + jreDir);
 			}
 
 			string flexSDK = PathList.ExeDir + "\\flexsdk";
@@ -1011,7 +1011,7 @@ namespace Adobe.Flash.Container
 
             GuideTool.writeDebug("JVM Args: " + jvmArgs);
             ProcessCaller process = new ProcessCaller(MainApp);
-            process.FileName = del + "\\bin\\java.exe";
+            process.FileName = jreDir + "\\bin\\java.exe";
             string procArgs = jvmArgs;
 
             char[] delArgs = {'_',};
@@ -1051,29 +1051,29 @@ namespace Adobe.Flash.Container
 		/// the classpath. The process is not set as MainApp.CurrentProcess.
 		/// </summary>
 		private string runPreviewInjectJavaProcess(string mainClass, string args) {
-			string del = null;
+			string jreDir = null;
 
-			string bdensDir = PathList.DesignerDir;
-			if(bdensDir == null) {
+			string designerDir = PathList.DesignerDir;
+			if(designerDir == null) {
 				DirectoryInfo exeDir = new DirectoryInfo(PathList.ExeDir);
 				try {
 					exeDir = exeDir.Parent.Parent;
-					bdensDir = exeDir.FullName;
+					designerDir = exeDir.FullName;
 				}
 				catch {}
 			}
-			if(bdensDir != null) {
-				DirectoryInfo dir = new DirectoryInfo(bdensDir + "\\jre");
+			if(designerDir != null) {
+				DirectoryInfo dir = new DirectoryInfo(designerDir + "\\jre");
 				if(dir.Exists) {
-					del = dir.FullName;
+					jreDir = dir.FullName;
 				}
 			}
-			if(del == null || del.Length == 0) {
-				del = PathList.ExeDir + "\\jre";
+			if(jreDir == null || jreDir.Length == 0) {
+				jreDir = PathList.ExeDir + "\\jre";
 			}
-			if(!Directory.Exists(del)) {
+			if(!Directory.Exists(jreDir)) {
 				m_ProcessErr.Append(MainApp.GetResourceString("Error") + ": " +MainApp.GetResourceString("JRENotFound") + Environment.NewLine);
-				GuideTool.writeDebug("Error: Could not find JRE at: " + del);
+				GuideTool.writeDebug("Error: Could not find JRE at: " + jreDir);
 			}
 
 			string flexSDK = PathList.ExeDir + "\\flexsdk";
@@ -1086,7 +1086,7 @@ namespace Adobe.Flash.Container
 			
 			GuideTool.writeDebug("InJECT JVM Args: " + jvmArgs);
 			ProcessCaller process = new ProcessCaller(MainApp);
-			process.FileName = del + "\\bin\\java.exe";
+			process.FileName = jreDir + "\\bin\\java.exe";
 			string procArgs = jvmArgs;
 
 			char[] delArgs = {'_',};
