@@ -48,7 +48,7 @@ namespace Adobe.Flash.Container
                 return;
             }
            
-            app.Width = 1024;
+            app.Width = MainDialog.WIDTH_MAX;
             app.Height = 768;
 			app.ArgList = CommandLine;
 

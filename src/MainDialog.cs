@@ -942,12 +942,12 @@ namespace Adobe.Flash.Container
 			try
 			{                
 				XmlElement request = FlashUtils.createXMLRequest(FlashUtils.FUNC_GETXDP, new string[] { "true" }, null);
-                string strRequest = this.CallFlashFunction(request.OuterXml);
-				if( strRequest == null) return null;
+                string strReply = this.CallFlashFunction(request.OuterXml);
+				if( strReply == null) return null;
 
 				// Flash answers as <string>base64</string>. The tags are stripped, and the payload
 				// is decoded as UTF-8 and parsed. Any failure shows an error and returns null.
-				string strResponse = strRequest.Replace("<string>", "");
+				string strResponse = strReply.Replace("<string>", "");
 				strResponse = strResponse.Replace("</string>", "");
 				UTF8Encoding u8 = new UTF8Encoding();
 				strResponse = u8.GetString(Convert.FromBase64String(strResponse));
@@ -1199,21 +1199,21 @@ namespace Adobe.Flash.Container
 		private void MainDialog_HelpRequested(object sender, System.Windows.Forms.HelpEventArgs hlpevent)
 		{
 			XmlElement request = FlashUtils.createXMLRequest(FlashUtils.FUNC_GETHELPID, null, null);
-			string strRequest = this.CallFlashFunction(request.OuterXml);
-			if( strRequest == null) return;
+			string strReply = this.CallFlashFunction(request.OuterXml);
+			if( strReply == null) return;
 
 			// Flash answers as <number>n</number>; anything that does not parse becomes topic 0.
-			string strConfId = strRequest.Replace("<number>", "");
-			strConfId = strConfId.Replace("</number>", "");
-			int confId = 0;
+			string strTopicId = strReply.Replace("<number>", "");
+			strTopicId = strTopicId.Replace("</number>", "");
+			int topicId = 0;
 			try {
-				confId = Convert.ToInt32(strConfId);
+				topicId = Convert.ToInt32(strTopicId);
 			}
 			catch (Exception e) {
-				confId = 0;
+				topicId = 0;
 				GuideTool.writeDebug(e.Message);
 			}			
-			this.ShowHelpTopicId(confId);
+			this.ShowHelpTopicId(topicId);
 			hlpevent.Handled = true;						
 		}
 		private void ShowHelpTopicId(int TopicId)
@@ -1318,7 +1318,7 @@ namespace Adobe.Flash.Container
 				MemoryStream SourceMoniker = (MemoryStream)data.GetData( OLE_DATA_FORMAT );               
 				if (SourceMoniker.Length > 0)  {
 					UnicodeEncoding unicode = new UnicodeEncoding();
-					StreamReader sr = new StreamReader(SourceMoniker, (Encoding)unicode);
+					StreamReader sr = new StreamReader(SourceMoniker, unicode);
 					string sSourceData = sr.ReadToEnd();
 					// Keeps the text after the first space; with no space, n is -1 and the whole
 					// string is kept. For example, "abc def" gives "def".
@@ -1476,7 +1476,7 @@ namespace Adobe.Flash.Container
 				// form was saved under a new name. fiSource is captured before DocumentID is
 				// assigned, because the DocumentID setter rewrites SourcePath. Flash then gets the
 				// old and the new directory so it can rebase its relative paths.
-				int id = ((IntPtr)m.WParam).ToInt32();
+				int id = m.WParam.ToInt32();
 				string path = Win32.GetFileFromAtom(id);
 				if (id != this.DocumentID && path.Length > 0) {
 					//Update the paths in Flash
@@ -1514,7 +1514,7 @@ namespace Adobe.Flash.Container
 			else if (m.Msg == Win32.WM_DOCUMENTACTIVATED) {
 				// Only an lParam of exactly 1 marks the document active. Drag and drop are
 				// accepted only while it is active.
-				this.mbIsDocActive = ((IntPtr)m.LParam).ToInt32() == 1;
+				this.mbIsDocActive = m.LParam.ToInt32() == 1;
 				GuideTool.writeDebug("WM_DOCUMENTACTIVATED message received - " + this.mbIsDocActive.ToString());
 			}
 			else if (m.Msg == Win32.WM_DOCUMENTCOMMANDSTATUS) {
@@ -1530,9 +1530,9 @@ namespace Adobe.Flash.Container
 			}
 			else if (m.Msg == Win32.WM_SENDREPOSFILE) {
 				GuideTool.writeDebug("WM_SENDREPOSFILE message received");
-				int result = ( (IntPtr)m.LParam).ToInt32();
+				int result = m.LParam.ToInt32();
 				if (result == 1) {
-					int wparam = ((IntPtr)m.WParam).ToInt32();
+					int wparam = m.WParam.ToInt32();
 					string resFile = Win32.GetFileFromAtom(wparam);
 					// This is never left null, because null would keep spawnShowFileDialog
 					// polling.
@@ -1546,7 +1546,7 @@ namespace Adobe.Flash.Container
 			}
 			else if (m.Msg == Win32.WM_INSTALLDIR) {
 				GuideTool.writeDebug("WM_INSTALLDIR message received");
-				int wparam = ((IntPtr)m.WParam).ToInt32();
+				int wparam = m.WParam.ToInt32();
 				DirectoryInfo di = new DirectoryInfo(Win32.GetFileFromAtom(wparam));
 				this.PathList.DesignerDir = di.FullName;
 				this.m_HelpProvider.HelpNamespace = this.PathList.DesignerDir + "\\Documentation\\" +
@@ -1588,8 +1588,8 @@ namespace Adobe.Flash.Container
 		}
 		public bool PostToParent( int msg, IntPtr lParam )
 		{
-			IntPtr guid = new IntPtr( this.PluginID );
-			return PostToParent( msg, guid, lParam );
+			IntPtr pluginId = new IntPtr( this.PluginID );
+			return PostToParent( msg, pluginId, lParam );
 		}
         private bool PostToParent( int msg, IntPtr wParam, IntPtr lParam )
         {
