@@ -48,7 +48,7 @@ namespace GuideTool.Tests
 				finally {
 					File.Delete(french);
 				}
-				// Job 3: the debug log starts afresh at each start.
+				// The debug log starts afresh at each start.
 				string log = File.ReadAllText(Path.Combine(FileUtils.DebugDir, "GuideBuilder-debug.txt"));
 				Assert.StartsWith("Guide Builder Debug Log", log);
 				Assert.Contains("-xdp " + s.Form + " -locale fr_FR", log);
